@@ -64,6 +64,7 @@ namespace MinervaPoints
 
         private void ExitMenuItem_Click(object sender, EventArgs e)
         {
+            normal.Dispose();
             Close();
         }
 
