@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the chat service (IRC on port 6667), so the program can run here.
-# Prints each line it gets and answers PASS, NICK, JOIN and PONG like the service.
+# Prints each line it gets, answers NICK and JOIN, and PINGs like the service.
 # Usage: python3 stubs/chat_server.py [port]
 import socket, socketserver, sys, threading
 
