@@ -151,9 +151,10 @@ namespace MinervaPoints
                     }
                 }
             }
-            catch (ConfigurationErrorsException)
+            catch (ConfigurationErrorsException e)
             {
-                
+                //tell the user why no accounts were read
+                MessageBox.Show(e.Message);
             }
             
         }
