@@ -71,36 +71,36 @@ namespace MinervaPoints
 
         private void DoChat(Client client, List<string> Channels)
         {
-            SimpleChat songRequests = new SimpleChat(key);
+            SimpleChat chat = new SimpleChat(key);
             // Releases the constructor as soon as this thread's SimpleChat exists, before Connect,
             // so the next account starts without waiting for sign-in.
             Wait = false;
-            songRequests.Connect(client.user, client.pass);
+            chat.Connect(client.user, client.pass);
 
             //join listed channels
             lock (Lock)
             {
-                songRequests.Join(Channels);
+                chat.Join(Channels);
             }
             while (true)
             {
                 //check connection
-                if (!songRequests.ircClient.Connected)
+                if (!chat.ircClient.Connected)
                 {
                     //if dc, reconnect
-                    if (songRequests.Reconnect(client.user, client.pass))
+                    if (chat.Reconnect(client.user, client.pass))
                     {
                         //join channels on reconnect
                         lock (Lock)
                         {
-                            songRequests.Join(channels);
+                            chat.Join(channels);
                         }
                     }
                 }
                 // Checked again because Reconnect may have failed.
-                if (songRequests.ircClient.Connected)
+                if (chat.ircClient.Connected)
                 {
-                    songRequests.IrcTryReceive(false);
+                    chat.IrcTryReceive(false);
                     Thread.Sleep(50);
                 }
 
