@@ -20,7 +20,7 @@ namespace MinervaPoints
         string key = "YOUR_API_KEY";
         volatile bool Wait = false;
         Icon icon;
-        NotifyIcon normal;
+        NotifyIcon trayIcon;
         private IContainer components = null;
         
         public Form1()
@@ -32,13 +32,13 @@ namespace MinervaPoints
             ShowInTaskbar = false;
             icon = new Icon("ChatBot.ico");
             //create icon for system tray
-            normal = new NotifyIcon();
-            normal.Icon = icon;
-            normal.Visible = true;
+            trayIcon = new NotifyIcon();
+            trayIcon.Icon = icon;
+            trayIcon.Visible = true;
             MenuItem exit = new MenuItem("Exit");
             ContextMenu cm = new ContextMenu();
             cm.MenuItems.Add(exit);
-            normal.ContextMenu = cm;
+            trayIcon.ContextMenu = cm;
             exit.Click += new EventHandler(ExitMenuItem_Click);
             //initial configs
             ReadAllConfigs();
@@ -64,7 +64,7 @@ namespace MinervaPoints
 
         private void ExitMenuItem_Click(object sender, EventArgs e)
         {
-            normal.Dispose();
+            trayIcon.Dispose();
             Close();
         }
 

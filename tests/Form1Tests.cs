@@ -53,7 +53,7 @@ public class Form1Tests
 
     static NotifyIcon Tray(Form1 form)
     {
-        return (NotifyIcon)typeof(Form1).GetField("normal", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        return (NotifyIcon)typeof(Form1).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
     }
 
     [Fact]
